@@ -13,7 +13,7 @@ namespace ExportLib {
             Message preparedMessage = GetNewMessage("getPrivateLNData", filein);
             Console_getPrivateLNData.ServiceFSS.FileOperationsLnClient client = new Console_getPrivateLNData.ServiceFSS.FileOperationsLnClient();
             SimpleEndpointBehavior XMLbehavior = new SimpleEndpointBehavior(preparedMessage, fileout);
-            client.Endpoint.Behaviors.Add(XMLbehavior);
+            client.Endpoint.EndpointBehaviors.Add(XMLbehavior);
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
             var result = client.getPrivateLNData(regnum, lnCode, snils);
         }
@@ -31,7 +31,7 @@ namespace ExportLib {
            Message preparedMessage = GetNewMessage("prParseReestrFile", file1);
            Console_getPrivateLNData.ServiceFSS.FileOperationsLnClient client = new Console_getPrivateLNData.ServiceFSS.FileOperationsLnClient();
            SimpleEndpointBehavior XMLbehavior = new SimpleEndpointBehavior(preparedMessage, file2);
-           client.Endpoint.Behaviors.Add(XMLbehavior);
+           client.Endpoint.EndpointBehaviors.Add(XMLbehavior);
            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
            prParseReestrFileType pas = new prParseReestrFileType();
            pas.regNum = regnum;
