@@ -73,8 +73,7 @@ namespace FssService
             {
                 throw new Exception("Запрос не расшифрован. " + e.Message);
             }
-            XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
-            doc.Load(signed);
+            XmlDocument doc = FSSSignedXml.Load(signed);
             FSSSignedXml signature = new FSSSignedXml(doc);
             signature.LoadXml((XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
             string token = doc.GetElementsByTagName("BinarySecurityToken", FSSSignedXml.WSSE)[0].InnerText;
