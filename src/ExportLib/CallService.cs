@@ -15,7 +15,16 @@ namespace ExportLib {
             SimpleEndpointBehavior XMLbehavior = new SimpleEndpointBehavior(preparedMessage, fileout);
             client.Endpoint.EndpointBehaviors.Add(XMLbehavior);
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
-            var result = client.getPrivateLNData(regnum, lnCode, snils);
+            try
+            {
+                var result = client.getPrivateLNData(regnum, lnCode, snils);
+                client.Close();
+            }
+            catch
+            {
+                client.Abort();
+                throw;
+            }
         }
         private static Message GetNewMessage(string name_Service, string file)
         {
@@ -36,7 +45,16 @@ namespace ExportLib {
            prParseReestrFileType pas = new prParseReestrFileType();
            pas.regNum = regnum;
            pas.pXmlFile = null;
-           var result = client.prParseReestrFile(pas);
+           try
+           {
+               var result = client.prParseReestrFile(pas);
+               client.Close();
+           }
+           catch
+           {
+               client.Abort();
+               throw;
+           }
        }
     }
 }

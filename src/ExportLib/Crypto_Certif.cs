@@ -21,7 +21,7 @@ namespace ExportLib
             #region Найти сертификат страхователя  в хранилище
             try
             {
-                X509Store store = new X509Store("My", StoreLocation.CurrentUser);
+                using X509Store store = new X509Store("My", StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
                 X509Certificate2Collection certs = store.Certificates.Find(
                     X509FindType.FindBySerialNumber, ser_numberCerClient, false);
@@ -47,7 +47,7 @@ namespace ExportLib
             #region Найти сертификат ФСС  в хранилище
             try
             {
-                X509Store store = new X509Store("My", StoreLocation.CurrentUser);
+                using X509Store store = new X509Store("My", StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
                 X509Certificate2Collection certs = store.Certificates.Find(
                     X509FindType.FindBySerialNumber, ser_numberCerFSS, false);
