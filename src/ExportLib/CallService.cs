@@ -17,7 +17,7 @@ namespace ExportLib {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
             try
             {
-                var result = client.getPrivateLNData(regnum, lnCode, snils);
+                client.getPrivateLNData(regnum, lnCode, snils);
                 client.Close();
             }
             catch
@@ -31,23 +31,22 @@ namespace ExportLib {
 
             FileStream fs = new FileStream(file, FileMode.Open);
             XmlDictionaryReader xr = XmlDictionaryReader.CreateTextReader(fs, new XmlDictionaryReaderQuotas());
-            MessageVersion mv = MessageVersion.Soap11;
-            return Message.CreateMessage(mv, name_Service, xr);
+            return Message.CreateMessage(MessageVersion.Soap11, name_Service, xr);
         }
 
-       public static void call_ServiceFSS_prParseReestrFile(string file1, string file2, string regnum)
+       public static void call_ServiceFSS_prParseReestrFile(string filein, string fileout, string regnum)
        {
-           Message preparedMessage = GetNewMessage("prParseReestrFile", file1);
+           Message preparedMessage = GetNewMessage("prParseReestrFile", filein);
            Console_getPrivateLNData.ServiceFSS.FileOperationsLnClient client = new Console_getPrivateLNData.ServiceFSS.FileOperationsLnClient();
-           SimpleEndpointBehavior XMLbehavior = new SimpleEndpointBehavior(preparedMessage, file2);
+           SimpleEndpointBehavior XMLbehavior = new SimpleEndpointBehavior(preparedMessage, fileout);
            client.Endpoint.EndpointBehaviors.Add(XMLbehavior);
            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
-           prParseReestrFileType pas = new prParseReestrFileType();
-           pas.regNum = regnum;
-           pas.pXmlFile = null;
+           prParseReestrFileType request = new prParseReestrFileType();
+           request.regNum = regnum;
+           request.pXmlFile = null;
            try
            {
-               var result = client.prParseReestrFile(pas);
+               client.prParseReestrFile(request);
                client.Close();
            }
            catch
