@@ -170,14 +170,11 @@ namespace Console_getPrivateLNData
             put_string_Log(filename_Log, controlMessages.Mess);
             certSignature_Ans = controlMessages.x509;
 
-            // This is the same path as filename_f2. The encryption step reads the signed file
-            // produced above.
-            string filename_Xml = System.IO.Path.Combine(path_works, pin + "_f2.xml");
             filename_f3 = System.IO.Path.Combine(path_works, pin + "_f3.xml");
 
             try
             {
-                FSSSignedXml.EncryptXmlElement(filename_Xml, filename_f3, certSignature_Ans, certSignature_Req);
+                FSSSignedXml.EncryptXmlElement(filename_f2, filename_f3, certSignature_Ans, certSignature_Req);
                 put_string_Log(filename_Log, "Файл зашифрован");
             }
             catch (Exception e)
@@ -186,13 +183,12 @@ namespace Console_getPrivateLNData
                 return;
             }
 
-            filename_Xml = System.IO.Path.Combine(path_works, pin + "_f3.xml");
             string filename_Ans = System.IO.Path.Combine(path_works, pin + "_f4.xml");
             try
             {
                 // The raw, still encrypted answer is saved as _f4.xml in the working folder. Only
                 // the decryption below writes the requested output file.
-                CallService.call_ServiceFSS_getPrivateLNData(filename_Xml, filename_Ans, p_reg_org, pin, uin);
+                CallService.call_ServiceFSS_getPrivateLNData(filename_f3, filename_Ans, p_reg_org, pin, uin);
                 put_string_Log(filename_Log, "Сервис вызван, ответ получен.");
             }
             catch (Exception e)
@@ -201,10 +197,9 @@ namespace Console_getPrivateLNData
                 return;
             }
 
-            filename_Xml = System.IO.Path.Combine(path_works, pin + "_f4.xml");
             try
             {
-                FSSSignedXml.DecryptXml(filename_Xml, filename_f4, certSignature_Req);
+                FSSSignedXml.DecryptXml(filename_Ans, filename_f4, certSignature_Req);
                 put_string_Log(filename_Log, "Ответ расшифрован");
             }
             catch (Exception e)
