@@ -132,14 +132,14 @@ namespace Console_getPrivateLNData
             // This certificate is used three times: to sign the request, as the sender certificate
             // during encryption, and to decrypt the answer. Its private key must therefore stay
             // reachable for the whole run.
-            Crypto_Certif controlMessages = Crypto_Certif.getCrypto_CertifClient(p_req);
-            if (controlMessages.x509 == null)
+            Crypto_Certif certLookup = Crypto_Certif.getCrypto_CertifClient(p_req);
+            if (certLookup.x509 == null)
             {
-                put_string_Log(filename_Log, "Ошибка. " + controlMessages.Mess);
+                put_string_Log(filename_Log, "Ошибка. " + certLookup.Mess);
                 return;
             }
-            put_string_Log(filename_Log, controlMessages.Mess);
-            certSignature_Req = controlMessages.x509;
+            put_string_Log(filename_Log, certLookup.Mess);
+            certSignature_Req = certLookup.x509;
 
             // Intermediate files are named only by the certificate number, so two runs for the
             // same number in the same folder overwrite each other's files.
@@ -161,14 +161,14 @@ namespace Console_getPrivateLNData
 
             // The fund's certificate is looked up only after signing succeeds. A bad fund serial
             // number therefore still leaves the signed _f2 file behind.
-            controlMessages = Crypto_Certif.getCrypto_CertifFSS(p_ans);
-            if (controlMessages.x509 == null)
+            certLookup = Crypto_Certif.getCrypto_CertifFSS(p_ans);
+            if (certLookup.x509 == null)
             {
-                put_string_Log(filename_Log, "Ошибка. " + controlMessages.Mess);
+                put_string_Log(filename_Log, "Ошибка. " + certLookup.Mess);
                 return;
             }
-            put_string_Log(filename_Log, controlMessages.Mess);
-            certSignature_Ans = controlMessages.x509;
+            put_string_Log(filename_Log, certLookup.Mess);
+            certSignature_Ans = certLookup.x509;
 
             filename_f3 = System.IO.Path.Combine(path_works, pin + "_f3.xml");
 
